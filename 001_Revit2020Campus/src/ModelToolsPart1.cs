@@ -44,7 +44,10 @@ namespace Revit2020Campus
             try
             {
                 // Allow only the signed-in Windows account's local interactive sessions.
-                var acl = new PipeSecurity();
+                // Platforms without Windows ACLs (Mono on Unix) create the pipe without one.
+                var acl = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
+                if (acl != null)
+                {
                 // Some Windows/.NET combinations also allow network logons when
                 // only the current user's SID is explicitly added. Protect the
                 // inherited ACL and revoke NETWORK to close that path.
@@ -52,6 +55,7 @@ namespace Revit2020Campus
                 acl.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
                 using (var user = WindowsIdentity.GetCurrent())
                     acl.AddAccessRule(new PipeAccessRule(user.User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                }
                 // ExternalEvent.Create is called here during OnStartup, in Revit's API context.
                 externalEvent = ExternalEvent.Create(this);
                 var first = NewPipe(acl);
@@ -84,7 +88,8 @@ namespace Revit2020Campus
             {
                 while (!stopping && pipes.Count >= MaxClients) System.Threading.Monitor.Wait(gate);
                 if (stopping) return null;
-                var pipe = new NamedPipeServerStream("Revit2020Campus-" + session, PipeDirection.InOut,
+                var pipe = acl == null ? new NamedPipeServerStream("Revit2020Campus-" + session, PipeDirection.InOut,
+                    MaxClients, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536) : new NamedPipeServerStream("Revit2020Campus-" + session, PipeDirection.InOut,
                     MaxClients, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536, acl);
                 pipes.Add(pipe);
                 return pipe;

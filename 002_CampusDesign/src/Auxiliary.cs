@@ -57,9 +57,9 @@ namespace CampusDesign
    var roofM=c.Mat("附房 · 深灰屋面",100,109,109,0);
    var bronze=c.Mat("附房 · 阳极氧化铝",110,103,86,0);
    var glass=c.Mat("附房 · 蓝灰栏板玻璃",96,157,162,37);
-   var wall=Layer<WallType>(new FilteredElementCollector(c.Doc).OfClass(typeof(WallType)).Cast<WallType>().First(t=>t.Kind==WallKind.Basic),"附房 · 外墙 220",plaster,.22);
-   var floor=Layer<FloorType>(new FilteredElementCollector(c.Doc).OfClass(typeof(FloorType)).Cast<FloorType>().First(t=>!t.IsFoundationSlab),"附房 · 悬挑楼板 240",concrete,.24);
-   var roof=Layer<RoofType>(new FilteredElementCollector(c.Doc).OfClass(typeof(RoofType)).Cast<RoofType>().First(t=>t.GetCompoundStructure()!=null),"附房 · 保温平屋顶 220",roofM,.22);
+   var wall=MainBuilding.LayerType<WallType>(new FilteredElementCollector(c.Doc).OfClass(typeof(WallType)).Cast<WallType>().First(t=>t.Kind==WallKind.Basic),"附房 · 外墙 220",plaster,.22);
+   var floor=MainBuilding.LayerType<FloorType>(new FilteredElementCollector(c.Doc).OfClass(typeof(FloorType)).Cast<FloorType>().First(t=>!t.IsFoundationSlab),"附房 · 悬挑楼板 240",concrete,.24);
+   var roof=MainBuilding.LayerType<RoofType>(new FilteredElementCollector(c.Doc).OfClass(typeof(RoofType)).Cast<RoofType>().First(t=>t.GetCompoundStructure()!=null),"附房 · 保温平屋顶 220",roofM,.22);
    var door=Hosted(c,BuiltInCategory.OST_Doors,@"门\普通门\平开门\双扇\双面嵌板玻璃门.rfa","园区 · 双扇门 1600",1.6,2.25);
    var window=Hosted(c,BuiltInCategory.OST_Windows,@"窗\普通窗\固定窗\固定窗.rfa","园区 · 固定窗 1800",1.8,1.65);
    foreach(Parameter p in window.Parameters)if(!p.IsReadOnly&&p.StorageType==StorageType.ElementId&&p.Definition.ParameterType==ParameterType.Material&&(p.Definition.Name.Contains("玻璃")||p.Definition.Name.ToLowerInvariant().Contains("glass")))p.Set(glass.Id);

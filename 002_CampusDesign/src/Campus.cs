@@ -66,7 +66,7 @@ namespace CampusDesign
 
         public void Mark(Element elem, string name)
         {
-            var p = elem.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+            var p = elem.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             if (p != null && !p.IsReadOnly && p.StorageType == StorageType.String) p.Set(name);
         }
     }

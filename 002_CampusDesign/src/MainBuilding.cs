@@ -194,6 +194,18 @@ namespace CampusDesign
             gardenAssets.Save(); soilAssets.Save(); greyShrubs.Save(); sageShrubs.Save();
         }
 
+        /// <summary>
+        /// Duplicates the seed type under name with one structural layer of the material, thickness
+        /// metres thick.
+        /// </summary>
+        internal static T LayerType<T>(T seed, string name, Material material, double thickness) where T : HostObjAttributes
+        {
+            var type = (T)seed.Duplicate(name);
+            var cs = type.GetCompoundStructure();
+            cs.SetLayers(new List<CompoundStructureLayer> { new CompoundStructureLayer(Campus.F(thickness), MaterialFunctionAssignment.Structure, material.Id) });
+            type.SetCompoundStructure(cs);
+            return type;
+        }
         private static List<T> Types<T>(Campus c) where T : ElementType
         { return new FilteredElementCollector(c.Doc).OfClass(typeof(T)).WhereElementIsElementType().Cast<T>().ToList(); }
         /// <summary>
