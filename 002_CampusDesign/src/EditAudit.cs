@@ -114,7 +114,7 @@ namespace CampusDesign
 
         public static object Flex(Document d, View3D view)
         {
-            var results = new List<object>();
+            var results = new List<object>(); int moved = 0;
             using (var t = new Transaction(d, "参数驱动试验（回滚）"))
             {
                 t.Start();
@@ -129,13 +129,13 @@ namespace CampusDesign
                             d.Regenerate();
                             var after = f.get_BoundingBox(view);
                             bool changed = before != null && after != null && (before.Min.DistanceTo(after.Min) > 1e-6 || before.Max.DistanceTo(after.Max) > 1e-6);
-                            p.Set(old);
+                            p.Set(old); if (changed) moved++;
                             results.Add(new { family = f.Symbol.FamilyName, parameter = p.Definition.Name, changed });
                         }
                 }
                 finally { t.RollBack(); }
             }
-            return new { tested = results.Count, changed = results.Count(r => (bool)r.GetType().GetProperty("changed").GetValue(r)), results = results.ToArray() };
+            return new { tested = results.Count, changed = moved, results = results.ToArray() };
         }
     }
 }

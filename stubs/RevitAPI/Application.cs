@@ -6,6 +6,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Revit")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CampusTests")]
 
 namespace Autodesk.Revit.ApplicationServices
 {

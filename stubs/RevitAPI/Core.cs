@@ -320,16 +320,16 @@ namespace Autodesk.Revit.DB
 
     public class TransactionGroup : IDisposable
     {
-        private readonly Document doc; private TransactionStatus status = TransactionStatus.Uninitialized; private int mark;
+        private readonly Document doc; private TransactionStatus status = TransactionStatus.Uninitialized; private int mark; private bool modified;
         public TransactionGroup(Document document, string name) { doc = document; }
         public TransactionStatus GetStatus() { return status; }
         public TransactionStatus Start()
         {
             if (doc.Open != null) throw new InvalidOperationException("A transaction is open.");
-            mark = doc.Mark(); doc.Groups++; status = TransactionStatus.Started; return status;
+            mark = doc.Mark(); modified = doc.IsModified; doc.Groups++; status = TransactionStatus.Started; return status;
         }
         private void End() { if (doc.Open != null) throw new InvalidOperationException("A transaction inside the group is still open."); doc.Groups--; }
-        public TransactionStatus RollBack() { End(); doc.Undo(mark); status = TransactionStatus.RolledBack; return status; }
+        public TransactionStatus RollBack() { End(); doc.Undo(mark); doc.IsModified = modified; status = TransactionStatus.RolledBack; return status; }
         public TransactionStatus Assimilate() { End(); doc.Committed(); status = TransactionStatus.Committed; return status; }
         public TransactionStatus Commit() { return Assimilate(); }
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }

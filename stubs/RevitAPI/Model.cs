@@ -219,7 +219,7 @@ namespace Autodesk.Revit.DB
         internal Solid Body()
         {
             XYZ a = Flat(End(0)), b = Flat(End(1));
-            double w = Math.Max(Width, 1e-3) / 2;
+            double w = Math.Max(Width, .01) / 2;
             XYZ side = (b - a).Normalize().CrossProduct(XYZ.BasisZ) * w, lift = new XYZ(0, 0, Bottom);
             var pts = new[] { a - side + lift, b - side + lift, b + side + lift, a + side + lift };
             var loop = CurveLoop.Create(Enumerable.Range(0, 4).Select(i => (Curve)Line.CreateBound(pts[i], pts[(i + 1) % 4])).ToList());
