@@ -24,8 +24,6 @@ namespace Autodesk.Revit.DB
         internal readonly int Key; private readonly FamilyManager manager;
         internal FamilyType(FamilyManager m, int key) { manager = m; Key = key; }
         public string Name { get { return manager.Data.Get<string>("t:" + Key); } }
-        public bool HasValue(FamilyParameter p) { return manager.Data.Has("v:" + Key + ":" + p.Definition.Name); }
-        public double? AsDouble(FamilyParameter p) { return manager.Data.Get<object>("v:" + Key + ":" + p.Definition.Name) as double?; }
     }
 
     /// <summary>Holds a family document's parameters, types, formulas and associations as undoable state.</summary>
@@ -44,7 +42,6 @@ namespace Autodesk.Revit.DB
             set { Data.Set("Current", value.Key); }
         }
         public IEnumerable<FamilyType> Types { get { return TypeKeys.Select(k => new FamilyType(this, k)).ToList(); } }
-        public IList<FamilyParameter> GetParameters() { return List.ToList(); }
         public FamilyType NewType(string name)
         {
             if (Types.Any(t => t.Name == name)) throw new ArgumentException("The type name is in use.");

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
         public byte Red { get; } public byte Green { get; } public byte Blue { get; }
-        public bool IsValid { get { return true; } }
         public override bool Equals(object o) { return o is Color c && c.Red == Red && c.Green == Green && c.Blue == Blue; }
         public override int GetHashCode() { return Red << 16 | Green << 8 | Blue; }
     }
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.DB
             var l = document.Add(new Level { Cat = BuiltInCategory.OST_Levels }); l.Set("Elevation", elevation); l.Name = "Level " + l.IdValue; return l;
         }
         public double Elevation { get { return Get<double>("Elevation"); } }
-        public double ProjectElevation { get { return Elevation; } }
     }
 
     public class Grid : Element
@@ -84,8 +82,6 @@ namespace Autodesk.Revit.DB
             get { var c = Get<Curve>("Curve"); if (c == null) return null; c = c.CreateTransformed(Transform.Identity); c.Reference = Ref("curve", this); return c; }
             set { Set("Curve", value); }
         }
-        public SketchPlane SketchPlane { get { return Doc.GetElement(Get<ElementId>("Sketch")) as SketchPlane; } }
-        public bool IsReferenceLine { get { return Get<bool>("RefLine"); } }
         public void ChangeToReferenceLine() { Set("RefLine", true); }
         internal override void Apply(Transform t) { Set("Curve", Get<Curve>("Curve").CreateTransformed(t)); }
     }
@@ -112,7 +108,6 @@ namespace Autodesk.Revit.DB
     {
         private List<CompoundStructureLayer> layers;
         internal CompoundStructure(IEnumerable<CompoundStructureLayer> l) { layers = l.Select(x => new CompoundStructureLayer(x.Width, x.Function, x.MaterialId)).ToList(); }
-        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) { return new CompoundStructure(layers); }
         public IList<CompoundStructureLayer> GetLayers() { return new CompoundStructure(layers).layers; }
         public void SetLayers(IList<CompoundStructureLayer> l) { layers = new CompoundStructure(l).layers; }
         public int LayerCount { get { return layers.Count; } }
@@ -285,9 +280,7 @@ namespace Autodesk.Revit.DB
 
     public class FootPrintRoof : RoofBase
     {
-        public bool get_DefinesSlope(ModelCurve curve) { return Get<bool>("Slope:" + curve.IdValue); }
         public void set_DefinesSlope(ModelCurve curve, bool value) { Set("Slope:" + curve.IdValue, value); }
-        public double get_SlopeAngle(ModelCurve curve) { return Get<double>("Angle:" + curve.IdValue); }
         public void set_SlopeAngle(ModelCurve curve, double value) { Set("Angle:" + curve.IdValue, value); }
     }
 

@@ -12,10 +12,9 @@ namespace Autodesk.Revit.DB
     public class ViewDisplayBackground
     {
         public ViewDisplayBackgroundType Type { get; internal set; } = ViewDisplayBackgroundType.None;
-        public Color SkyColor { get; private set; }
         public static ViewDisplayBackground CreateGradient(Color skyColor, Color horizonColor, Color groundColor)
         {
-            return new ViewDisplayBackground { Type = ViewDisplayBackgroundType.Gradient, SkyColor = skyColor };
+            return new ViewDisplayBackground { Type = ViewDisplayBackgroundType.Gradient };
         }
     }
 
@@ -74,7 +73,6 @@ namespace Autodesk.Revit.DB
         public void ConvertTemporaryHideIsolateToPermanent() { Set("Shown", Get<List<ElementId>>("Isolated")); Set("Isolated", null); }
         public bool CanCategoryBeHidden(ElementId categoryId) { return true; }
         public void SetCategoryHidden(ElementId categoryId, bool hide) { Set("Hidden:" + categoryId.IntegerValue, hide); }
-        public bool GetCategoryHidden(ElementId categoryId) { return Get<bool>("Hidden:" + categoryId.IntegerValue); }
         public ViewDisplayBackground GetBackground() { return Get<ViewDisplayBackground>("Background") ?? new ViewDisplayBackground(); }
         /// <summary>null makes the view follow the application's background.</summary>
         public void SetBackground(ViewDisplayBackground background) { Set("Background", background); }
@@ -118,7 +116,6 @@ namespace Autodesk.Revit.DB
         public int ShadowIntensity { get { return Get<int>("Shadow"); } set { Set("Shadow", value); } }
         public SunAndShadowSettings SunAndShadowSettings { get { var s = Get<SunAndShadowSettings>("SunSettings"); if (s == null) Set("SunSettings", s = new SunAndShadowSettings()); return s; } }
         public void SetSectionBox(BoundingBoxXYZ box) { Set("Section", new BoundingBoxXYZ { Min = box.Min, Max = box.Max }); }
-        public BoundingBoxXYZ GetSectionBox() { return Get<BoundingBoxXYZ>("Section"); }
         public bool IsSectionBoxActive { get { return Get<bool>("SectionOn"); } set { Set("SectionOn", value); } }
     }
 
