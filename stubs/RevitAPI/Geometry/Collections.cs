@@ -45,9 +45,7 @@ namespace Autodesk.Revit.DB
         [IndexerName("ItemAt")]
         public Curve this[int index] { get => items[index]; set => items[index] = value; }
         public Curve get_Item(int index) => items[index];
-        public void set_Item(int index, Curve curve) => items[index] = curve;
         public void Append(Curve curve) => items.Add(curve);
-        public void Insert(Curve curve, int index) => items.Insert(index, curve);
         public void Clear() => items.Clear();
         public IEnumerator<Curve> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         internal Edge(Curve curve) { this.curve = curve; }
 
         public Reference Reference { get; internal set; }
-        public double ApproximateLength => curve.Length;
         public Curve AsCurve() => curve;
         public IList<XYZ> Tessellate() => curve.Tessellate();
     }
@@ -64,7 +63,6 @@ namespace Autodesk.Revit.DB
         public XYZ FaceNormal { get; }
         public XYZ Origin { get; }
         public XYZ XVector { get; }
-        public XYZ YVector => FaceNormal.CrossProduct(XVector);
 
         protected override Face CreateTransformed(Transform t) =>
             new PlanarFace(t.OfVector(FaceNormal).Normalize(), t.OfPoint(Origin), t.OfVector(XVector).Normalize());

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
         public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
     }
 
     public abstract class GeometryObject

@@ -57,10 +57,6 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
-
-        public bool IsIdentity =>
-            Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) &&
-            BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
     }
 
     public class Plane

@@ -23,9 +23,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(XYZ a, double d) => new XYZ(a.X * d, a.Y * d, a.Z * d);
         public static XYZ operator *(double d, XYZ a) => a * d;
         public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
-
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
         public XYZ Multiply(double d) => this * d;
         public XYZ Negate() => -this;
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
@@ -47,13 +44,4 @@ namespace Autodesk.Revit.DB
             string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", X, Y, Z);
     }
 
-    public class UV
-    {
-        public UV(double u, double v) { U = u; V = v; }
-
-        public double U { get; }
-        public double V { get; }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9})", U, V);
-    }
 }
