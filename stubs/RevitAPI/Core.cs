@@ -188,6 +188,10 @@ namespace Autodesk.Revit.DB
         {
             var points = new List<XYZ>();
             Collect(get_Geometry(new Options { DetailLevel = ViewDetailLevel.Fine }), points);
+            return Bounds(points);
+        }
+        internal static BoundingBoxXYZ Bounds(IList<XYZ> points)
+        {
             if (points.Count == 0) return null;
             return new BoundingBoxXYZ
             {

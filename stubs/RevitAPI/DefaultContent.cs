@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
                 Symbol<FamilySymbol>(d, Family(d, "Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, empty), "36\" x 84\"");
                 var window = Family(d, "Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted, empty);
                 Symbol<FamilySymbol>(d, window, "36\" x 48\"", new Dictionary<string, object> { { "Sized", true }, { "p:" + BuiltInParameter.WINDOW_WIDTH, 3.0 }, { "p:" + BuiltInParameter.WINDOW_HEIGHT, 4.0 }, { "p:Glass Pane Material", glass.Id } });
-                var data = empty.Implicitly(() => empty.Add(new FamilyData()));
+                empty.Implicitly(() => empty.Add(new FamilyData()));
                 empty.Implicitly(() => { empty.OwnerFamily = empty.Add(new Family()); return empty.FamilyManager.AddParameter("Glass Pane Material", BuiltInParameterGroup.PG_MATERIALS, ParameterType.Material, false); });
                 return d;
             });

@@ -156,10 +156,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class Family
-    {
-    }
-
     public class FamilyInstance : Element
     {
         public FamilySymbol Symbol { get { return (FamilySymbol)Doc.GetElement(Get<ElementId>("Type")); } }

@@ -232,11 +232,7 @@ namespace Autodesk.Revit.DB
             }
             return new GeometryElement(new GeometryObject[] { body });
         }
-        internal override BoundingBoxXYZ Box()
-        {
-            var pts = Body().Vertices().ToList();
-            return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)) };
-        }
+        internal override BoundingBoxXYZ Box() { return Bounds(Body().Vertices().ToList()); }
         internal override void Apply(Transform t) { Set("Curve", Path.CreateTransformed(t)); }
         internal override IEnumerable<ElementId> Dependents()
         {
@@ -295,11 +291,7 @@ namespace Autodesk.Revit.DB
             }
             public ElementId MaterialId { get { return Get<ElementId>("Material") ?? ElementId.InvalidElementId; } set { Set("Material", value); } }
             public IList<XYZ> GetPoints() { return Get<List<XYZ>>("Points").ToList(); }
-            internal override BoundingBoxXYZ Box()
-            {
-                var pts = GetPoints();
-                return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)) };
-            }
+            internal override BoundingBoxXYZ Box() { return Bounds(GetPoints()); }
         }
     }
 
