@@ -48,13 +48,23 @@ namespace CampusTests
             }
         }
 
+        /// <summary>
+        /// A request that must be answered. Under Mono a pipe connection made just as the previous
+        /// one closes can be reset before the bridge reads it; that empty, unread exchange is sent again.
+        /// </summary>
+        public string Ask(string line)
+        {
+            string reply = SendLine(line);
+            return reply == "" ? SendLine(line) : reply;
+        }
+
         public Dictionary<string, object> Send(string name, object args = null, long? expires = null, string session = null)
         {
             var s = new JavaScriptSerializer { MaxJsonLength = 16000000 };
             var a = args == null ? new Dictionary<string, object>() : s.Deserialize<Dictionary<string, object>>(s.Serialize(args));
             a["session"] = session ?? Session;
             var line = s.Serialize(new { name, args = a, expires = expires ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 17000 });
-            return s.Deserialize<Dictionary<string, object>>(SendLine(line + "\n"));
+            return s.Deserialize<Dictionary<string, object>>(Ask(line + "\n"));
         }
 
         public static Dictionary<string, object> Ok(Dictionary<string, object> reply)

@@ -50,7 +50,7 @@ namespace CampusTests
             var h = campus.Host;
             Assert.Equal("Wrong Revit session.", h.Send("datum", session: "nobody")["error"]);
             Assert.Equal("Request expired before execution.", h.Send("datum", expires: 1)["error"]);
-            Assert.Contains("error", h.SendLine("{not json\n"));
+            Assert.Contains("error", h.Ask("{not json\n"));
             Assert.Equal("", h.SendLine("{\"name\":\"datum\"}\n{\"name\":\"datum\"}\n"));
             Assert.Equal("", h.SendLine(new string(' ', 70000)));
         }
