@@ -442,7 +442,7 @@ namespace CampusDesign
             var rook = c.Levels[7];
             if (rook == null || !rook.IsValidObject || type == null || !type.IsValidObject) throw new InvalidOperationException("主楼屋顶的屋面标高或类型无效。");
             var loops = Outline(bay, 29.4);
-            foreach (var curve in Outline(skylight.Reverse().ToArray(), 29.4)) loops.Append(curve);
+            foreach (Curve curve in Outline(skylight.Reverse().ToArray(), 29.4)) loops.Append(curve);
             var roof = c.Doc.Create.NewFootPrintRoof(loops, rook, type, out sheets);
             // Only the outer edges define a low slope.
             foreach (ModelCurve line in sheets)

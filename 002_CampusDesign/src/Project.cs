@@ -422,7 +422,7 @@ namespace CampusDesign
             }).ToArray();
             var roofs = new FilteredElementCollector(liveDocument).OfClass(typeof(RoofBase)).Cast<RoofBase>().Select(f => new
             {
-                name = f.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM).AsString(),
+                name = f.RoofType.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM).AsString(),
                 eave_m = Math.Round(f.get_BoundingBox(null).Min.Z * .3048, 2),
                 ridge_m = Math.Round(f.get_BoundingBox(null).Max.Z * .3048, 2)
             }).ToArray();

@@ -149,11 +149,6 @@ namespace Autodesk.Revit.DB
         public override ElementId GetTypeId() { return Get<ElementId>("Type") ?? ElementId.InvalidElementId; }
         internal HostObjAttributes HostType { get { return (HostObjAttributes)Doc.GetElement(GetTypeId()); } }
         internal Level Level { get { return Doc.GetElement(LevelId) as Level; } }
-        protected override void Define()
-        {
-            Add(BuiltInParameter.SYMBOL_NAME_PARAM, StorageType.String, ParameterType.Text, true, () => HostType.Name);
-            Add(BuiltInParameter.ALL_MODEL_TYPE_NAME, StorageType.String, ParameterType.Text, true, () => HostType.Name);
-        }
         internal static Solid Slab(IList<CurveLoop> loops, double top, double thickness, ElementId material)
         {
             var t = Transform.CreateTranslation(new XYZ(0, 0, top - thickness - loops[0].First().GetEndPoint(0).Z));
@@ -268,6 +263,7 @@ namespace Autodesk.Revit.DB
     public class RoofBase : HostObject
     {
         internal IList<CurveLoop> Loops { get { return Get<IList<CurveLoop>>("Loops"); } }
+        public RoofType RoofType { get { return (RoofType)HostType; } }
         public override GeometryElement get_Geometry(Options options)
         {
             return Referenced(Slab(Loops, Level.Elevation + HostType.Thickness, HostType.Thickness, LayerMaterial()));

@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CurveArray : IEnumerable<Curve>
+    public class CurveArray : IEnumerable
     {
         readonly List<Curve> items = new List<Curve>();
 
@@ -47,11 +47,10 @@ namespace Autodesk.Revit.DB
         public Curve get_Item(int index) => items[index];
         public void Append(Curve curve) => items.Add(curve);
         public void Clear() => items.Clear();
-        public IEnumerator<Curve> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
-    public class CurveArrArray : IEnumerable<CurveArray>
+    public class CurveArrArray : IEnumerable
     {
         readonly List<CurveArray> items = new List<CurveArray>();
 
@@ -62,11 +61,10 @@ namespace Autodesk.Revit.DB
         public CurveArray get_Item(int index) => items[index];
         public void Append(CurveArray curves) => items.Add(curves);
         public void Clear() => items.Clear();
-        public IEnumerator<CurveArray> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
-    public class EdgeArray : IEnumerable<Edge>
+    public class EdgeArray : IEnumerable
     {
         readonly List<Edge> items;
 
@@ -79,11 +77,10 @@ namespace Autodesk.Revit.DB
         public Edge this[int index] => items[index];
         public Edge get_Item(int index) => items[index];
         public void Append(Edge edge) => items.Add(edge);
-        public IEnumerator<Edge> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
-    public class EdgeArrayArray : IEnumerable<EdgeArray>
+    public class EdgeArrayArray : IEnumerable
     {
         readonly List<EdgeArray> items;
 
@@ -96,11 +93,10 @@ namespace Autodesk.Revit.DB
         public EdgeArray this[int index] => items[index];
         public EdgeArray get_Item(int index) => items[index];
         public void Append(EdgeArray edges) => items.Add(edges);
-        public IEnumerator<EdgeArray> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
-    public class FaceArray : IEnumerable<Face>
+    public class FaceArray : IEnumerable
     {
         readonly List<Face> items;
 
@@ -113,7 +109,6 @@ namespace Autodesk.Revit.DB
         public Face this[int index] => items[index];
         public Face get_Item(int index) => items[index];
         public void Append(Face face) => items.Add(face);
-        public IEnumerator<Face> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 }
