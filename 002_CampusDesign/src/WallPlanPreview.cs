@@ -13,8 +13,8 @@ namespace CampusDesign
             if (d.ProjectInformation.Number != "DZ-ADM-01") { throw new InvalidOperationException("请先打开阿尔及利亚行政园区。"); }
             Directory.CreateDirectory(directory);
             string final = Path.Combine(directory, "核心筒墙角平面.png");
-            // An existing image is returned unchanged, even if the walls have since changed.
-            if (File.Exists(final)) { return final; }
+            // An earlier image is replaced, so the plan always shows the current walls.
+            if (File.Exists(final)) { File.Delete(final); }
             var walls = new FilteredElementCollector(d).OfClass(typeof(Wall)).Cast<Wall>().Where(w => (w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString() ?? "").Contains("核心筒")).ToList();
             if (walls.Count == 0) { throw new InvalidOperationException("没有找到核心筒墙。"); }
             // This takes the plan whose level is nearest elevation zero. First() throws if there

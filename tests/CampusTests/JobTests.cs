@@ -155,6 +155,7 @@ namespace CampusTests
             var r = campus.Replies["publish"];
             foreach (var key in new[] { "rvt", "png", "wall_plan_png" }) Assert.True(File.Exists((string)r[key]));
             Assert.Equal(12, r["grids"]); Assert.Equal(1, r["topography"]);
+            Assert.Contains(((ArrayList)r["roof_ranges"]).Cast<Dictionary<string, object>>(), x => (string)x["name"] == "主楼 · 260 折板金属屋盖");
             var types = ((ArrayList)r["panel_types"]).Cast<Dictionary<string, object>>().ToList();
             foreach (var t in new[] { new[] { "A", "6", "105" }, new[] { "B", "5", "90" }, new[] { "C", "6", "120" } })
                 Assert.All(types.Where(x => ((string)x["type"]).StartsWith(t[0])), x => { Assert.Equal(int.Parse(t[1]), x["holes"]); Assert.Equal(decimal.Parse(t[2]), Convert.ToDecimal(x["thickness_mm"])); });
@@ -197,6 +198,9 @@ namespace CampusTests
             var png = (string)Send("export_wall_join_plan")["png"];
             Assert.True(File.Exists(png));
             Assert.Contains("WallChecks", png);
+            File.WriteAllText(png, "stale");
+            Assert.Equal(png, CampusDesign.WallPlanPreview.Export(Doc, Path.GetDirectoryName(png)));
+            Assert.NotEqual("stale", File.ReadAllText(png));
         }
 
         [Fact]
