@@ -98,7 +98,8 @@ namespace CampusDesign
     c.Mark(rf,n+(n=="园区配套小屋"?" · 双坡金属屋顶":" · 平屋顶"));
     double top=storeys*4.2;var pr=Rect(x,y,w+.9,h+1);
     for(int i=0;i<4;i++){var a0=pr[i];var a1=pr[(i+1)%4];var pw=Wall.Create(c.Doc,Line.CreateBound(P(a0[0],a0[1],0),P(a1[0],a1[1],0)),wall.Id,c.Levels[storeys].Id,F(.58),0,false,false);c.Mark(pw,n+" · 屋面女儿墙");}
-    c.Prism(n+" · 入口雨棚",Rect(x,y-h/2-.6,Math.Min(w-1,6),1.6),2.95,.16,concrete,BuiltInCategory.OST_GenericModel);
+    // The entrance canopy stands over the door: on the east side of 后勤用房, the south side otherwise.
+    c.Prism(n+" · 入口雨棚",n=="后勤用房"?Rect(x+w/2+.6,y,1.6,Math.Min(h-1,6)):Rect(x,y-h/2-.6,Math.Min(w-1,6),1.6),2.95,.16,concrete,BuiltInCategory.OST_GenericModel);
     if(storeys==2)
     {
      c.Prism(n+" · 南向挑廊",Rect(x,y-h/2-.64,w+1.5,1.55),3.91,.26,concrete,BuiltInCategory.OST_GenericModel);

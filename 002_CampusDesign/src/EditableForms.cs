@@ -83,9 +83,9 @@ namespace CampusDesign
             if (bottom == null) return false;
             CurveLoop loop = bottom.GetEdgesAsCurveLoops().Single();
             List<Line> lines = loop.Cast<Curve>().OfType<Line>().ToList();
-            // Four lines with the first two at right angles; together with the vertical side check
+            // Four lines, each at right angles to the next; together with the vertical side check
             // this makes the bottom a rectangle, so area / long edge gives the width.
-            if (lines.Count != 4 || Math.Abs(lines[0].Direction.DotProduct(lines[1].Direction)) > 1e-8) return false;
+            if (lines.Count != 4 || Enumerable.Range(0, 3).Any(i => Math.Abs(lines[i].Direction.DotProduct(lines[i + 1].Direction)) > 1e-8)) return false;
             Line longEdge = lines.OrderByDescending(l => Math.Round(l.Length, 7)).First();
             // For a straight prism, volume / bottom area is its height. A 4×2 base with volume 24
             // gives depth 3. A slanted prism fails the comparison with the Z extent below.
