@@ -48,13 +48,13 @@ namespace Revit2020Campus
                 var acl = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
                 if (acl != null)
                 {
-                // Some Windows/.NET combinations also allow network logons when
-                // only the current user's SID is explicitly added. Protect the
-                // inherited ACL and revoke NETWORK to close that path.
-                acl.SetAccessRuleProtection(true, false);
-                acl.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
-                using (var user = WindowsIdentity.GetCurrent())
-                    acl.AddAccessRule(new PipeAccessRule(user.User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    // Some Windows/.NET combinations also allow network logons when
+                    // only the current user's SID is explicitly added. Protect the
+                    // inherited ACL and revoke NETWORK to close that path.
+                    acl.SetAccessRuleProtection(true, false);
+                    acl.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
+                    using (var user = WindowsIdentity.GetCurrent())
+                        acl.AddAccessRule(new PipeAccessRule(user.User, PipeAccessRights.FullControl, AccessControlType.Allow));
                 }
                 // ExternalEvent.Create is called here during OnStartup, in Revit's API context.
                 externalEvent = ExternalEvent.Create(this);
@@ -66,7 +66,7 @@ namespace Revit2020Campus
                 using (var process = System.Diagnostics.Process.GetCurrentProcess())
                     marker = Path.Combine(folder, session + "." + process.Id);
                 File.WriteAllText(marker, string.Empty);
-                new System.Threading.Thread(() => Listen(acl, first)) { IsBackground = true, Name = "Revit MCP" }.Start();
+                new Thread(() => Listen(acl, first)) { IsBackground = true, Name = "Revit MCP" }.Start();
                 return Result.Succeeded;
             }
             catch (Exception)
@@ -86,7 +86,7 @@ namespace Revit2020Campus
         {
             lock (gate)
             {
-                while (!stopping && pipes.Count >= MaxClients) System.Threading.Monitor.Wait(gate);
+                while (!stopping && pipes.Count >= MaxClients) Monitor.Wait(gate);
                 if (stopping) return null;
                 var pipe = acl == null ? new NamedPipeServerStream("Revit2020Campus-" + session, PipeDirection.InOut,
                     MaxClients, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536) : new NamedPipeServerStream("Revit2020Campus-" + session, PipeDirection.InOut,
@@ -109,7 +109,7 @@ namespace Revit2020Campus
                 pending.Clear();
                 all = new NamedPipeServerStream[pipes.Count];
                 pipes.CopyTo(all);
-                System.Threading.Monitor.PulseAll(gate);
+                Monitor.PulseAll(gate);
             }
             foreach (var pipe in all) pipe.Dispose();
             try { if (marker != null) File.Delete(marker); } catch (Exception) { }
@@ -119,7 +119,7 @@ namespace Revit2020Campus
         private void Release(NamedPipeServerStream pipe)
         {
             pipe.Dispose();
-            lock (gate) { pipes.Remove(pipe); System.Threading.Monitor.Pulse(gate); }
+            lock (gate) { pipes.Remove(pipe); Monitor.Pulse(gate); }
         }
 
         private void Listen(PipeSecurity acl, NamedPipeServerStream first)
@@ -140,12 +140,12 @@ namespace Revit2020Campus
                 catch (Exception)
                 {
                     if (pipe != null) { Release(pipe); pipe = null; }
-                    if (!stopping) System.Threading.Thread.Sleep(100);
+                    if (!stopping) Thread.Sleep(100);
                 }
             }
         }
 
-        private static async System.Threading.Tasks.Task<string> ReadRequest(NamedPipeServerStream pipe)
+        private static async Task<string> ReadRequest(NamedPipeServerStream pipe)
         {
             // One command line per connection.
             var bytes = new byte[4096];
@@ -170,7 +170,7 @@ namespace Revit2020Campus
             }
         }
 
-        private static async System.Threading.Tasks.Task WatchDisconnect(NamedPipeServerStream pipe)
+        private static async Task WatchDisconnect(NamedPipeServerStream pipe)
         {
             // Any completion of this read, whether end of stream, a stray byte or an error from
             // disposal, is treated as the client going away, because a second request is never
@@ -207,7 +207,7 @@ namespace Revit2020Campus
                 {
                     reply = new { error = error.GetBaseException().Message };
                 }
-                byte[] encoded = System.Text.Encoding.UTF8.GetBytes(serializer.Serialize(reply) + "\n");
+                byte[] encoded = Encoding.UTF8.GetBytes(serializer.Serialize(reply) + "\n");
                 await pipe.WriteAsync(encoded, 0, encoded.Length).ConfigureAwait(false);
             }
             catch (Exception) { }
@@ -241,7 +241,7 @@ namespace Revit2020Campus
             LinkedListNode<Work> node;
             try
             {
-                System.Threading.Monitor.Enter(gate, ref locked);
+                Monitor.Enter(gate, ref locked);
                 if (stopping) throw new InvalidOperationException("Revit is closing.");
                 node = pending.AddLast(work);
                 try
@@ -254,7 +254,7 @@ namespace Revit2020Campus
                 }
                 catch { pending.Remove(node); throw; }
             }
-            finally { if (locked) System.Threading.Monitor.Exit(gate); }
+            finally { if (locked) Monitor.Exit(gate); }
             var wake = new CancellationTokenSource();
             Task finished;
             using (wake)
@@ -271,12 +271,12 @@ namespace Revit2020Campus
                     locked = false;
                     try
                     {
-                        System.Threading.Monitor.Enter(gate, ref locked);
+                        Monitor.Enter(gate, ref locked);
                         // If Revit already removed it, the command may be setting
                         // the completion source on Revit's thread. Do not overwrite.
                         if (node.List != null) { pending.Remove(node); throw new OperationCanceledException("Request cancelled or expired before execution."); }
                     }
-                    finally { if (locked) System.Threading.Monitor.Exit(gate); }
+                    finally { if (locked) Monitor.Exit(gate); }
                 }
             }
             return await work.Done.Task.ConfigureAwait(false);
