@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
-using FilteredElementCollector = Autodesk.Revit.DB.FilteredElementCollector;
 
 namespace CampusDesign
 {
@@ -114,8 +113,8 @@ namespace CampusDesign
             var graphite = c.Mat("主楼 · 石墨色折板屋面", 91, 94, 91);
             var precast = c.Mat("主楼 · 米灰混凝土", 170, 171, 157);
             var soil = c.Mat("主楼 · 种植土", 82, 75, 54);
-            var ochre = c.Mat("主楼 · 灰绿芳香灌木", 113, 132, 89);
-            var sage = c.Mat("主楼 · 桃金娘绿", 65, 93, 66);
+            var greyGreen = c.Mat("主楼 · 灰绿芳香灌木", 113, 132, 89);
+            var myrtle = c.Mat("主楼 · 桃金娘绿", 65, 93, 66);
             var plainWall = PlainSeed<WallType>(Types<WallType>(c).Where(t => t.Kind == WallKind.Basic));
             var solid = LayerType(plainWall, "主楼 · 240 石灰石围护", stone, .24);
             var glazing = LayerType(plainWall, "主楼 · 90 海蓝双层玻璃带", blueGlass, .09);
@@ -164,10 +163,10 @@ namespace CampusDesign
                     WallRun(c, panelWall, new[] { s * gap - .51, 4.37 }, new[] { s * gap + .51, 4.37 }, 12.66, 16.6, "中轴竖向石材门垛");
                 // Ordering the ends keeps both cornice walls and boxes running west to east,
                 // whatever the sign of s.
-                double innerA = Math.Min(s * 6.35, s * 19.15), innerB = Math.Max(s * 6.35, s * 19.15);
-                WallRun(c, panelWall, new[] { innerA, 4.24 }, new[] { innerB, 4.24 }, 23.63, 1.15, "正立面下层白色挑檐");
-                WallRun(c, panelWall, new[] { innerA, 4.22 }, new[] { innerB, 4.22 }, 27.64, 1.62, "正立面上层白色挑檐");
-                capAssets.Box(innerA, 3.93, innerB, 5.18, 24.68, .19); capAssets.Box(innerA, 3.89, innerB, 5.18, 29.13, .19);
+                double west = Math.Min(s * 6.35, s * 19.15), east = Math.Max(s * 6.35, s * 19.15);
+                WallRun(c, panelWall, new[] { west, 4.24 }, new[] { east, 4.24 }, 23.63, 1.15, "正立面下层白色挑檐");
+                WallRun(c, panelWall, new[] { west, 4.22 }, new[] { east, 4.22 }, 27.64, 1.62, "正立面上层白色挑檐");
+                capAssets.Box(west, 3.93, east, 5.18, 24.68, .19); capAssets.Box(west, 3.89, east, 5.18, 29.13, .19);
                 shadeAssets.Box(s*6.27-.14,3.73,s*6.27+.14,4.35,.15,12.47);
                 darkGasket.Box(s*2.26-.16,3.47,s*2.26+.16,3.92,.05,6.8);
                 metalAssets.Box(s*6.32-.07,3.78,s*6.32+.07,4.94,12.6,.2);
@@ -186,12 +185,12 @@ namespace CampusDesign
             Roof(c, graphite, skyGlass, charcoal, aluminium);
             var gardenAssets = new Parts(c, "屋顶及门厅上盖种植槽", stone);
             var soilAssets = new Parts(c, "花池表土", soil);
-            var greyShrubs = new Parts(c, "屋顶旱生花园 · 灰绿灌木", ochre, BuiltInCategory.OST_Planting);
-            var sageShrubs = new Parts(c, "屋顶旱生花园 · 桃金娘", sage, BuiltInCategory.OST_Planting);
-            Planter(-6.0, 3.49, 6.0, 4.78, 12.87, gardenAssets, soilAssets, greyShrubs, sageShrubs, 3);
-            Planter(-14.7, 5.08, -7.6, 6.25, 29.86, gardenAssets, soilAssets, greyShrubs, sageShrubs, 9);
-            Planter(7.6, 5.08, 14.7, 6.25, 29.86, gardenAssets, soilAssets, greyShrubs, sageShrubs, 17);
-            gardenAssets.Save(); soilAssets.Save(); greyShrubs.Save(); sageShrubs.Save();
+            var greyShrubs = new Parts(c, "屋顶旱生花园 · 灰绿灌木", greyGreen, BuiltInCategory.OST_Planting);
+            var myrtleShrubs = new Parts(c, "屋顶旱生花园 · 桃金娘", myrtle, BuiltInCategory.OST_Planting);
+            Planter(-6.0, 3.49, 6.0, 4.78, 12.87, gardenAssets, soilAssets, greyShrubs, myrtleShrubs, 3);
+            Planter(-14.7, 5.08, -7.6, 6.25, 29.86, gardenAssets, soilAssets, greyShrubs, myrtleShrubs, 9);
+            Planter(7.6, 5.08, 14.7, 6.25, 29.86, gardenAssets, soilAssets, greyShrubs, myrtleShrubs, 17);
+            gardenAssets.Save(); soilAssets.Save(); greyShrubs.Save(); myrtleShrubs.Save();
         }
 
         /// <summary>
@@ -286,7 +285,7 @@ namespace CampusDesign
             var grid = wall.CurtainGrid;
             // The direction of the first grid line tells which flag yields vertical lines.
             var center = grid.AddGridLine(true, Campus.P((left + right) / 2, y, levels[0]), false);
-            var render = center.FullCurve; bool vertical = Math.Abs((render.GetEndPoint(1) - render.GetEndPoint(0)).Normalize().Z) > .5;
+            var centerCurve = center.FullCurve; bool vertical = Math.Abs((centerCurve.GetEndPoint(1) - centerCurve.GetEndPoint(0)).Normalize().Z) > .5;
             // When the centre line is vertical it is not added again. For the entrance, 6 bays
             // over 12.7 m give extra lines at x ≈ -4.23, -2.12, 2.12 and 4.23. Points at 43% of
             // the height fall inside the wall face.
@@ -342,9 +341,8 @@ namespace CampusDesign
             var parts = new Parts(c, "门厅门槛与不锈钢拉手", c.Mat("主楼 · 银灰阳极氧化铝", 159, 173, 172));
             // Four bars, a pair each side of the midline at ±.94 and ±1.18 m. They stand .11–.15 m
             // outside the glazing line and run from .82 to 1.65 m high.
-            foreach (var leaf in new[] { -1.18, -.94, .94, 1.18 })
+            foreach (var x in new[] { -1.18, -.94, .94, 1.18 })
             {
-                double x = leaf;
                 parts.Box(x - .025, y - .15, x + .025, y - .11, .82, .83);
             }
             // Threshold 4.24 m wide and 2.5 cm high, straddling the glazing line from .29 m
@@ -402,8 +400,8 @@ namespace CampusDesign
 
         private static void WalkwayCanopies(Campus c, Parts steel)
         {
-            var charcoal = c.Mat("主楼 · 阳极氧化香槟色铝板", 201, 158, 111);
-            var ribbons = new Parts(c, "前场双翼 · 香槟砂色曲线雨篷", charcoal);
+            var champagne = c.Mat("主楼 · 阳极氧化香槟色铝板", 201, 158, 111);
+            var ribbons = new Parts(c, "前场双翼 · 香槟砂色曲线雨篷", champagne);
             foreach (var side in new[] { -1, 1 })
             {
                 var top = new List<XYZ>(); var bottom = new List<XYZ>();
@@ -438,19 +436,19 @@ namespace CampusDesign
             var bay = new[] { new[] { -19.42, 4.52 }, new[] { 19.42, 4.52 }, new[] { 20.52, 8.11 }, new[] { 3.22, 32.52 }, new[] { -3.22, 32.52 }, new[] { -20.52, 8.11 } };
             var skylight = new[] { new[] { -3.6, 11.4 }, new[] { 1.85, 11.4 }, new[] { 4.04, 13.12 }, new[] { 2.0, 16.4 }, new[] { -2.0, 16.4 }, new[] { -4.06, 13.3 } };
             // One shared external footprint with an internal opening reads as a continuous hexagonal roof.
-            var sheets = new ModelCurveArray();
-            var rook = c.Levels[7];
-            if (rook == null || !rook.IsValidObject || type == null || !type.IsValidObject) throw new InvalidOperationException("主楼屋顶的屋面标高或类型无效。");
+            var footprint = new ModelCurveArray();
+            var roofLevel = c.Levels[7];
+            if (roofLevel == null || !roofLevel.IsValidObject || type == null || !type.IsValidObject) throw new InvalidOperationException("主楼屋顶的屋面标高或类型无效。");
             var loops = Outline(bay, 29.4);
             foreach (Curve curve in Outline(skylight.Reverse().ToArray(), 29.4)) loops.Append(curve);
-            var roof = c.Doc.Create.NewFootPrintRoof(loops, rook, type, out sheets);
+            var roof = c.Doc.Create.NewFootPrintRoof(loops, roofLevel, type, out footprint);
             // Only the outer edges define a low slope.
-            foreach (ModelCurve line in sheets)
+            foreach (ModelCurve line in footprint)
             {
-                var mid = ((CurveElement)line).GeometryCurve.GetEndPoint(0);
+                var start = line.GeometryCurve.GetEndPoint(0);
                 // Only curves starting on an outer vertex get a 4° slope; the skylight edges stay
                 // flat.
-                if (bay.Any(v => Math.Abs(Campus.F(v[0]) - mid.X) < 1e-5 && Math.Abs(Campus.F(v[1]) - mid.Y) < 1e-5)) { roof.set_DefinesSlope(line, true); roof.set_SlopeAngle(line, 4 * Math.PI / 180); }
+                if (bay.Any(v => Math.Abs(Campus.F(v[0]) - start.X) < 1e-5 && Math.Abs(Campus.F(v[1]) - start.Y) < 1e-5)) { roof.set_DefinesSlope(line, true); roof.set_SlopeAngle(line, 4 * Math.PI / 180); }
             }
             c.Mark(roof, "行政主楼 · 六向低坡折板屋盖含中庭天窗洞口，檐口标高 29.40 m");
             // Skylight curb, glazing and ribs are placed without a duplicate glass host.
