@@ -15,7 +15,7 @@ static class Site{
  /// Near-vertical axes cross with Y instead of Z, so the cross product cannot vanish. The two
  /// half-circle arcs together close the profile.
  /// </summary>
- static Solid Rod(XYZ a,XYZ b,double radius,ElementId material=null){var dir=(b-a).Normalize();var tmp=Math.Abs(dir.Z)>.95?XYZ.BasisY:XYZ.BasisZ;var side=dir.CrossProduct(tmp).Normalize();var normal=dir.CrossProduct(side);var r=F(radius);var loop=new CurveLoop();loop.Append(Arc.Create(a+side*r,a-side*r,a+normal*r));loop.Append(Arc.Create(a-side*r,a+side*r,a-normal*r));
+ static Solid Rod(XYZ a,XYZ b,double radius,ElementId material=null){var dir=(b-a).Normalize();var side=dir.CrossProduct(Math.Abs(dir.Z)>.95?XYZ.BasisY:XYZ.BasisZ).Normalize();var normal=dir.CrossProduct(side);var r=F(radius);var loop=new CurveLoop();loop.Append(Arc.Create(a+side*r,a-side*r,a+normal*r));loop.Append(Arc.Create(a-side*r,a+side*r,a-normal*r));
   return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop>{loop},dir,a.DistanceTo(b),Opt(material));}
  static double[] V(double a,double b){return new[]{a,b};}
  static double[][] R(double x,double y,double xx,double yy){return new[]{V(x,y),V(xx,y),V(xx,yy),V(x,yy)};}
@@ -72,7 +72,7 @@ static class Site{
    double scale=(1.56+.12*Math.Sin(i*2.3))*size;Crown(d,x,y,bz-.55*size,new[]{V(0,.23*scale),V(.33*size,.8*scale),V(1.1*size,1*scale),V(2.03*size,.72*scale),V(2.48*size,.15*scale)},8,.085,leaf[i%3]);}
   Crown(d,0,0,4.4*size,new[]{V(0,.52*size),V(.7*size,1.73*size),V(1.55*size,1.48*size),V(2.53*size,.20*size)},8,.06,leaf[1],"Hauteur de la cime");
  }
- static void Cypress(Document d){var trunk=FM(d,"Cypres - tronc",110,91,62);var p=FM(d,"Cypres - feuillage",54,83,61);NativeRod(d,P(0,0,0),P(0,0,1.65),.13,trunk);Crown(d,0,0,.58,new[]{V(0,.24),V(.53,.65),V(2,.73),V(3.7,.59),V(5.09,.27),V(5.72,.035)},9,.05,p,"Hauteur de la fleche");}
+ static void Cypress(Document d){var trunk=FM(d,"Cypres - tronc",110,91,62);var foliage=FM(d,"Cypres - feuillage",54,83,61);NativeRod(d,P(0,0,0),P(0,0,1.65),.13,trunk);Crown(d,0,0,.58,new[]{V(0,.24),V(.53,.65),V(2,.73),V(3.7,.59),V(5.09,.27),V(5.72,.035)},9,.05,foliage,"Hauteur de la fleche");}
  static void Car(Document d){
   var body=FM(d,"Carrosserie - ivoire",220,222,217);var glass=FM(d,"Vitrage automobile",75,100,109);var rubber=FM(d,"Pneu graphite",46,48,48);var metal=FM(d,"Jante en alliage",163,171,174);var gold=FM(d,"Optique avant",237,228,190);var red=FM(d,"Feu arriere",166,51,45);var fm=d.FamilyManager;
   CarSection(d,new[]{V(-2.14,.38),V(-1.94,.29),V(1.92,.29),V(2.17,.43),V(2.15,.72),V(1.73,.83),V(.86,.90),V(-1.02,.92),V(-1.95,.83),V(-2.14,.74)},-.85,1.70,body,"Largeur de la carrosserie");
@@ -140,17 +140,17 @@ static class Site{
   var cloud=new List<XYZ>();foreach(double x in new[]{-47,-39,-21,0,21,39,47})foreach(double y in new[]{-51,-42,-22,0,18,31,40})cloud.Add(P(x,y,-.35+.095*Math.Sin(.07*x+.1*y)+.053*Math.Cos(.17*y)));var topo=TopographySurface.Create(c.Doc,cloud);topo.MaterialId=turf.Id;c.Mark(topo,"基地连续自然地形 · 北非缓坡");
   Slab(c,"西侧城市道路",-47,-51,-40.9,40,-.02,road);Slab(c,"东侧城市道路",41.5,-51,47,40,-.02,road);Slab(c,"南侧城市道路",-40.9,-51,41.5,-45.2,-.02,road);Slab(c,"北侧服务道路",-40.9,35.6,41.5,40,-.02,road);
   Slab(c,"西侧人行道",-40.9,-45.2,-39.63,35.6,.055,path);Slab(c,"东侧人行道",40.28,-45.2,41.5,35.6,.055,path);Slab(c,"南侧人行道 · 西段",-39.63,-45.2,12.32,-42.82,.055,path);Slab(c,"南侧人行道 · 东段",19.45,-45.2,40.28,-42.82,.055,path);Slab(c,"北侧人行道",-39.63,34.15,40.28,35.6,.055,path);
-  var stationTerrace=new[]{V(-39.63,3),V(-28,2),V(-24,6.5),V(-24,27.5),V(-28,33.85),V(-39.63,33.85)};
-  var northWest=new[]{V(23.1,7),V(28,3),V(40.28,3),V(40.28,34),V(22.9,34)};
+  var northWest=new[]{V(-39.63,3),V(-28,2),V(-24,6.5),V(-24,27.5),V(-28,33.85),V(-39.63,33.85)};
+  var northEast=new[]{V(23.1,7),V(28,3),V(40.28,3),V(40.28,34),V(22.9,34)};
   var lotWest=R(-38.7,-34.47,-27.82,-11.66);var lotEast=R(18.28,-8.62,35.94,.65);var adminLot=R(22.5,-41.42,39.79,-24.66);var adminGreen=R(23.8,-40.1,38.9,-24.76);
-  var westClipX=new[]{V(-47,5.65),V(47,5.65)};
+  var plinthLine=new[]{V(-47,5.65),V(47,5.65)};
   // The two Crossing points clip the northeast and west terrace edges at y=5.65, so this paving
   // meets the plinth paving exactly.
-  var lower=new[]{V(-39.63,-42.82),V(40.28,-42.82),northWest[2],northWest[1],Crossing(northWest[1],northWest[0],westClipX[0],westClipX[1]),V(19.216666666666665,5.65),V(19,5.0),V(6.35,5.0),V(6.35,3.9),V(-6.35,3.9),V(-6.35,5.0),V(-19,5.0),V(-19.216666666666665,5.65),Crossing(stationTerrace[1],stationTerrace[2],westClipX[0],westClipX[1]),stationTerrace[1],stationTerrace[0]};
+  var lower=new[]{V(-39.63,-42.82),V(40.28,-42.82),northEast[2],northEast[1],Crossing(northEast[1],northEast[0],plinthLine[0],plinthLine[1]),V(19.216666666666665,5.65),V(19,5.0),V(6.35,5.0),V(6.35,3.9),V(-6.35,3.9),V(-6.35,5.0),V(-19,5.0),V(-19.216666666666665,5.65),Crossing(northWest[1],northWest[2],plinthLine[0],plinthLine[1]),northWest[1],northWest[0]};
   Pad(c,"南前场 · 停车场与消防车道",lower,-.08,.08,lot,lotWest,lotEast,adminLot);
   Pad(c,"行政楼基座周边铺装",new[]{V(-22.8,5.65),V(-19.216666666666665,5.65),V(-20.0,8),V(-3,32),V(3,32),V(20,8),V(19.216666666666665,5.65),V(22.8,5.65),V(22.8,33.1),V(-22.8,33.1)},-.105,.08,plaza);
-  Pad(c,"西北 · 绿地",stationTerrace,-.120,.180,dryBed);
-  Pad(c,"东北 · 庭院林地",northWest,-.120,.180,dryBed);
+  Pad(c,"西北 · 绿地",northWest,-.120,.180,dryBed);
+  Pad(c,"东北 · 庭院林地",northEast,-.120,.180,dryBed);
   Pad(c,"东院 · 管理楼绿地",adminLot,-.025,.08,dryBed,adminGreen);
   Pad(c,"东院 · 管理楼人行入口",adminGreen,.015,.08,path,R(25.92,-39.08,38.08,-24.92));
   Pad(c,"管理楼西侧地被",R(23.02,-40.86,25,-24.85),.095,.075,shrubBed);Pad(c,"管理楼南侧绿篱",R(25.28,-41,39.32,-39.54),.095,.075,shrubBed);Pad(c,"管理楼东侧绿篱",R(38.51,-39.48,39.41,-22.52),.095,.075,shrubBed);
@@ -171,11 +171,10 @@ static class Site{
   // family's 4.88 m default.
   foreach(double[] row in ParkingRows()){var cuts=new List<double[][]>();for(int i=0;i<=10;i++){double y=-37.76+i*2.69;cuts.Add(R(row[0]-2.44,y-.045,row[0]+2.44,y+.045));}
    // The end line runs along Y, 2.4 m west of the row when the flag is 0 and east otherwise.
-   double tipY=row[0]+(row[1]==0?-2.4:2.4);cuts.Add(R(tipY-.04,-37.8,tipY+.04,-10.81));Markings(c,"西停车场 · 车位热熔标线",cuts,.006);}
-  // Here z is a y position. The row below -16 gets its end line to the south, the other row to the
-  // north.
-  foreach(double z in new[]{-22.1,-11.4}){var cuts=new List<double[][]>();for(int i=0;i<=9;i++){double x=8.88+i*2.69;cuts.Add(R(x-.045,z-2.43,x+.045,z+2.43));}
-   double tipY=z+(z<-16?-2.4:2.4);cuts.Add(R(8.84,tipY-.04,33.13,tipY+.04));Markings(c,"东停车场 · 车位热熔标线",cuts,.006);}
+   double tipX=row[0]+(row[1]==0?-2.4:2.4);cuts.Add(R(tipX-.04,-37.8,tipX+.04,-10.81));Markings(c,"西停车场 · 车位热熔标线",cuts,.006);}
+  // The row below -16 gets its end line to the south, the other row to the north.
+  foreach(double y in new[]{-22.1,-11.4}){var cuts=new List<double[][]>();for(int i=0;i<=9;i++){double x=8.88+i*2.69;cuts.Add(R(x-.045,y-2.43,x+.045,y+2.43));}
+   double tipY=y+(y<-16?-2.4:2.4);cuts.Add(R(8.84,tipY-.04,33.13,tipY+.04));Markings(c,"东停车场 · 车位热熔标线",cuts,.006);}
   var roads=new List<double[][]>();for(int i=0;i<14;i++){double y=-44+i*5.9;roads.Add(R(-44.04,y,-43.91,y+2.36));roads.Add(R(44.16,y,44.29,y+2.36));}
   // Centre-line dashes are skipped between x=4 and 19, the gate area.
   for(int i=0;i<15;i++){double x=-40+i*5.65;if(x<4||x>19)roads.Add(R(x,-48.21,x+2.21,-48.09));}
@@ -191,7 +190,7 @@ static class Site{
   Pad(c,"南门岗亭 · 弧形基座",Oval(x,y,2.12,1.46,20),.075,.175,stone);Pad(c,"南门岗亭 · 窗台",Oval(x,y,1.73,1.13,20),.25,.90,stone);Pad(c,"南门岗亭 · 环形玻璃",Oval(x,y,1.66,1.08,20),1.15,1.46,glass);
   for(int i=0;i<10;i++){double a=Tau*i/10,px=x+1.64*Math.Cos(a),py=y+1.08*Math.Sin(a);c.Solid("南门岗亭 · 竖梃",Rod(P(px,py,1.12),P(px,py,2.64),.04,metal.Id),metal,BuiltInCategory.OST_Site);}
   Pad(c,"南门岗亭 · 悬挑檐口",Oval(x,y,2.39,1.66,24),2.61,.22,stone);Pad(c,"南门岗亭 · 遮阳顶",Oval(x,y,2.27,1.55,24),2.83,.075,metal);
-  foreach(double z in new[]{12.16,18.41})c.Solid("门区 · 防撞柱",Rod(P(z,-43.37,.065),P(z,-43.37,.85),.115,metal.Id),metal,BuiltInCategory.OST_Site);
+  foreach(double postX in new[]{12.16,18.41})c.Solid("门区 · 防撞柱",Rod(P(postX,-43.37,.065),P(postX,-43.37,.85),.115,metal.Id),metal,BuiltInCategory.OST_Site);
  }
  static void Flags(Campus c){Flag(c,-3,26,29.4,4.45,1.85);Flag(c,-8.9,-1.75,.085,5.56,1.6);Flag(c,17.7,-39.74,.01,5.66,1.65);}
  static void Flag(Campus c,double x,double y,double z,double h,double w){Material staffM=c.Mat("旗杆 · 拉丝不锈钢",169,174,170,0),g=c.Mat("阿尔及利亚国旗 · 绿",0,104,64,0),wh=c.Mat("阿尔及利亚国旗 · 白",243,241,225,0),r=c.Mat("阿尔及利亚国旗 · 红",191,43,54,0);c.Solid("阿尔及利亚国旗 · 旗杆",Rod(P(x,y,z),P(x,y,z+h+.12),.046,staffM.Id),staffM,BuiltInCategory.OST_Site);Action<string,Material,double[][],double> edge=(part,m,pts,offset)=>{var v=pts.Select(p=>P(x+.049+p[0]*w,y+offset,z+h-w*2/3+p[1]*w*2/3)).ToArray();c.Solid("阿尔及利亚国旗 · "+part,Push(v,XYZ.BasisY,.012,m.Id),m,BuiltInCategory.OST_Site);};edge("旗面 · 绿",g,R(0,0,.5,1),0);edge("旗面 · 白",wh,R(.5,0,1,1),0);
@@ -215,14 +214,14 @@ static class Site{
  /// key and "key/Standard" share one id.
  /// </summary>
  public static void Landscape(Campus c){foreach(var id in types.Values.Distinct()){var s=(FamilySymbol)c.Doc.GetElement(id);if(!s.IsActive)s.Activate();}c.Doc.Regenerate();Flags(c);var rng=new Random(217);
-  const string palm="Phoenix dactylifera";const string elm="Celtis australis";const string olive="Olea europaea";const string cypress="Cupressus sempervirens";
+  const string palm="Phoenix dactylifera";const string hackberry="Celtis australis";const string olive="Olea europaea";const string cypress="Cupressus sempervirens";
   Action<string,string,double,double,double> tree=(species,label,x,y,z)=>Place(c,species,label,x,y,z,rng.NextDouble()*Tau);
   for(int i=0;i<10;i++){double yy=-39+i*7.75;tree(palm,"海枣 · 西侧林荫道",-39.18,yy,.055);if(i%2==0)Place(c,"Luminaire de parvis","西侧道路照明",-40.58,yy+2,.055,Math.PI);}
   for(int i=0;i<8;i++){double yy=-39.2+9.7*i;tree(palm,"海枣 · 东侧道路",40.97,yy,.055);}
   foreach(double x in new[]{-36.2,-29.5,-22.7,-15.8,-9,-2,26.7,34.4})tree(palm,"海枣 · 南侧街道",x,-44.38,.055);
   foreach(double x in new[]{-34,-25,24.2,34})tree(palm,"海枣 · 北侧道路",x,34.81,.055);
-  foreach(var p in new[]{V(27.2,9),V(32,7.4),V(37,8.7),V(25.9,15.8),V(30.7,13.1),V(35.9,14.2),V(38.1,19.3),V(26.3,21.4),V(32.5,20.2),V(28.8,25.8),V(35.2,25.4),V(25.4,30.4),V(32.1,30.7),V(37.4,30.1)})tree(elm,"东北庭院 · 欧洲朴树",p[0],p[1],.058);
-  foreach(var p in new[]{V(-34.8,8),V(-29.4,10.5),V(-36.2,16.7),V(-28.3,20.3),V(-34,25.7),V(-29,30.5)})tree(p[0]<-33?olive:elm,"西北庭院 · 地中海乔木",p[0],p[1],.058);
+  foreach(var p in new[]{V(27.2,9),V(32,7.4),V(37,8.7),V(25.9,15.8),V(30.7,13.1),V(35.9,14.2),V(38.1,19.3),V(26.3,21.4),V(32.5,20.2),V(28.8,25.8),V(35.2,25.4),V(25.4,30.4),V(32.1,30.7),V(37.4,30.1)})tree(hackberry,"东北庭院 · 欧洲朴树",p[0],p[1],.058);
+  foreach(var p in new[]{V(-34.8,8),V(-29.4,10.5),V(-36.2,16.7),V(-28.3,20.3),V(-34,25.7),V(-29,30.5)})tree(p[0]<-33?olive:hackberry,"西北庭院 · 地中海乔木",p[0],p[1],.058);
   foreach(double y in new[]{-38.25,-33.9,-29.4,-25.8})tree(cypress,"管理庭院 · 意大利柏",24.05,y,.174);
   foreach(double x in new[]{26.6,30.1,34.3,37.6})tree(cypress,"管理庭院 · 南缘常绿树阵",x,-40.30,.174);
   foreach(double y in new[]{-36.8,-31.4,-25.8,-21.9,-16.5})tree(cypress,"东侧围墙 · 常绿树阵",39.18,y,.065);
@@ -236,7 +235,7 @@ static class Site{
    Place(c,"Berline/"+col,"停车区 · 小客车 "+(++idNo),x,y,.012,(row[1]==0?0:Math.PI)+(rng.NextDouble()-.5)*.035);}
   // Roughly 35% of east stalls stay empty. The direction follows the same below -16 rule as the
   // end lines.
-  foreach(double z in new[]{-22.1,-11.4}){for(int i=0;i<9;i++){if(rng.NextDouble()>.65)continue;double x=8.88+(i+.5)*2.69,y=z;var col=colors[rng.Next(colors.Length)];Place(c,"Berline/"+col,"停车区 · 小客车 "+(++idNo),x,y,.012,y<-16?Math.PI/2:-Math.PI/2);}}
+  foreach(double y in new[]{-22.1,-11.4}){for(int i=0;i<9;i++){if(rng.NextDouble()>.65)continue;double x=8.88+(i+.5)*2.69;var col=colors[rng.Next(colors.Length)];Place(c,"Berline/"+col,"停车区 · 小客车 "+(++idNo),x,y,.012,y<-16?Math.PI/2:-Math.PI/2);}}
   Place(c,"Berline/Argent","城市道路 · 车辆",-45.36,-23.5,-.017,Math.PI/2);Place(c,"Berline/Standard","城市道路 · 车辆",-42.55,7.3,-.017,-Math.PI/2);Place(c,"Berline/Bleu","城市道路 · 车辆",42.96,6.6,-.017,Math.PI/2);Place(c,"Berline/Graphite","城市道路 · 车辆",23.65,-49.57,-.017,Math.PI);
  }
  #endregion
