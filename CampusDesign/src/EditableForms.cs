@@ -16,7 +16,7 @@ namespace CampusDesign
         /// Parameter names shared by family creation and instance setup; Put looks them up by these
         /// exact strings.
         /// </summary>
-        const string Width = "构件长度", Breadth = "构件宽度", Height = "构件高度", Finish = "构件材质";
+        const string Length = "构件长度", Width = "构件宽度", Height = "构件高度", Finish = "构件材质";
         /// <summary>
         /// 0.5 mm in Revit's internal feet.
         /// </summary>
@@ -167,10 +167,10 @@ namespace CampusDesign
                 {
                     // A single solid with mixed face materials, or any mesh, throws here. That
                     // escapes Read and stops the whole conversion, not just this shape.
-                    Part box = NewPart(ds, new List<Solid> { s });
+                    Part single = NewPart(ds, new List<Solid> { s });
                     // Shapes with these names, or with only one solid, get one part per solid even
                     // when a solid is not a box.
-                    if (box.Box || all.Count == 1 || ds.Name.Contains("曲线雨篷") || ds.Name.Contains("折角采光顶")) result.Add(box);
+                    if (single.Box || all.Count == 1 || ds.Name.Contains("曲线雨篷") || ds.Name.Contains("折角采光顶")) result.Add(single);
                     else complex.Add(s);
                 }
                 if (complex.Count > 0) result.Add(NewPart(ds, complex));
@@ -260,8 +260,8 @@ namespace CampusDesign
         /// </summary>
         static void Box(Document d, FamilyParameter mat)
         {
-            FamilyParameter length = Parameter(d, Width, ParameterType.Length);
-            FamilyParameter width = Parameter(d, Breadth, ParameterType.Length);
+            FamilyParameter length = Parameter(d, Length, ParameterType.Length);
+            FamilyParameter width = Parameter(d, Width, ParameterType.Length);
             FamilyParameter depth = Parameter(d, Height, ParameterType.Length);
             d.FamilyManager.Set(length, 4.0); d.FamilyManager.Set(width, 2.0); d.FamilyManager.Set(depth, 3.0);
             CurveArrArray p = new CurveArrArray();
@@ -519,7 +519,7 @@ namespace CampusDesign
                         foreach (Solid original in p.Solids)
                         {
                             Solid s = SolidUtils.CreateTransformed(original, move);
-                            Element owner = p.Loft ? (Element)Crown(d, s) : (RoundPost(p.Name) ? Post(d, s) : Native(d, s, depths));
+                            Element owner = p.Loft ? Crown(d, s) : (RoundPost(p.Name) ? Post(d, s) : Native(d, s, depths));
                             Bind(d, owner, BuiltInParameter.MATERIAL_ID_PARAM, finish);
                         }
                     }
@@ -548,8 +548,8 @@ namespace CampusDesign
             else if (RoundPost(p.Name)) f.LookupParameter(Height).Set(p.H);
             if (p.Box)
             {
-                f.LookupParameter(Width).Set(p.A);
-                f.LookupParameter(Breadth).Set(p.B);
+                f.LookupParameter(Length).Set(p.A);
+                f.LookupParameter(Width).Set(p.B);
                 f.LookupParameter(Height).Set(p.H);
                 // Rotate about the vertical line through the corner origin by the long edge's
                 // angle.

@@ -285,16 +285,16 @@ namespace CampusDesign {
     }
     // 复制一种幕墙类型，清除自动网格布局和自动竖梃。
     static WallType HostType(Document doc) {
-      var namesAndTypes = new List<WallType>();
-      foreach (Element t in new FilteredElementCollector(doc).OfClass(typeof(WallType)))
-        if (((WallType)t).Kind == WallKind.Curtain) namesAndTypes.Add((WallType)t);
+      var curtainTypes = new List<WallType>();
+      foreach (WallType t in new FilteredElementCollector(doc).OfClass(typeof(WallType)))
+        if (t.Kind == WallKind.Curtain) curtainTypes.Add(t);
       // An existing type with this name is reused as it stands, so its settings are not reset.
-      var glazing = namesAndTypes.FirstOrDefault(t => t.Name == HostName);
+      var glazing = curtainTypes.FirstOrDefault(t => t.Name == HostName);
       if (glazing != null) return glazing;
       var layouts = new[] { BuiltInParameter.SPACING_LAYOUT_VERT, BuiltInParameter.SPACING_LAYOUT_HORIZ };
       // The curtain type with the lowest summed layout codes is copied; First throws when the
       // document has no curtain wall type.
-      var source = namesAndTypes.OrderBy(t => layouts.Sum(p => t.get_Parameter(p).AsInteger())).First();
+      var source = curtainTypes.OrderBy(t => layouts.Sum(p => t.get_Parameter(p).AsInteger())).First();
       glazing = (WallType)source.Duplicate(HostName);
       foreach (var p in layouts) {
         var param = glazing.get_Parameter(p);
