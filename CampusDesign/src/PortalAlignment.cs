@@ -69,11 +69,11 @@ internal static class PortalAlignment
     var frontBefore=nodes.Select(n=>End(n.Front,n.F)).ToList();var sideBefore=nodes.Select(n=>End(n.Side,n.S)).ToList();var backBefore=nodes.Select(n=>End(n.Side,1-n.S)).ToList();var neighbours=nodes.Select(n=>Neighbours(n.Side,1-n.S)).ToList();
     ElementTransformUtils.MoveElement(d,first.Front.Id,outward);d.Regenerate();var results=new List<object>();
     for(int i=0;i<nodes.Count;i++)
-    {var n=nodes[i];var fa=End(n.Front,n.F);var sa=End(n.Side,n.S);var bb=End(n.Side,1-n.S);
+    {var n=nodes[i];var frontAfter=End(n.Front,n.F);var sideAfter=End(n.Side,n.S);var backAfter=End(n.Side,1-n.S);
     // The front end and the side tip must both shift by the offset and stay together. The rear end
     // and its joined walls must not change.
-    if(fa.DistanceTo(frontBefore[i]+outward)>Tolerance||sa.DistanceTo(sideBefore[i]+outward)>Tolerance||sa.DistanceTo(fa)>Tolerance||bb.DistanceTo(backBefore[i])>Tolerance||!Neighbours(n.Side,1-n.S).SequenceEqual(neighbours[i]))throw new InvalidOperationException("门厅侧返墙 "+n.Side.Id.IntegerValue+" 未按预期随动，或后端位置/邻墙发生变化。");
-    results.Add(new{side=n.Side.Id.IntegerValue,tip_delta_mm=Math.Round(sideBefore[i].DistanceTo(sa)*304.8,3),axis_gap_mm=Math.Round(fa.DistanceTo(sa)*304.8,3),rear_delta_mm=Math.Round(backBefore[i].DistanceTo(bb)*304.8,3),rear_neighbours=neighbours[i]});}
+    if(frontAfter.DistanceTo(frontBefore[i]+outward)>Tolerance||sideAfter.DistanceTo(sideBefore[i]+outward)>Tolerance||sideAfter.DistanceTo(frontAfter)>Tolerance||backAfter.DistanceTo(backBefore[i])>Tolerance||!Neighbours(n.Side,1-n.S).SequenceEqual(neighbours[i]))throw new InvalidOperationException("门厅侧返墙 "+n.Side.Id.IntegerValue+" 未按预期随动，或后端位置/邻墙发生变化。");
+    results.Add(new{side=n.Side.Id.IntegerValue,tip_delta_mm=Math.Round(sideBefore[i].DistanceTo(sideAfter)*304.8,3),axis_gap_mm=Math.Round(frontAfter.DistanceTo(sideAfter)*304.8,3),rear_delta_mm=Math.Round(backBefore[i].DistanceTo(backAfter)*304.8,3),rear_neighbours=neighbours[i]});}
     return new{move_mm=100,sides=results,passed=true};
     }
     public static object Run(UIApplication app,bool apply)

@@ -19,7 +19,7 @@ namespace CampusDesign
             if (walls.Count == 0) { throw new InvalidOperationException("没有找到核心筒墙。"); }
             // This takes the plan whose level is nearest elevation zero. First() throws if there
             // is no plan.
-            var template = new FilteredElementCollector(d).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            var plan = new FilteredElementCollector(d).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(v => !v.IsTemplate && v.ViewType == ViewType.FloorPlan && v.GenLevel != null).OrderBy(v => Math.Abs(v.GenLevel.Elevation)).First();
             string name = "CoreJoinExport" + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (var group = new TransactionGroup(d, "临时出图 · 核心筒墙角"))
@@ -31,7 +31,7 @@ namespace CampusDesign
                     using (var transaction = new Transaction(d, "首层墙角核查平面"))
                     {
                         transaction.Start();
-                        view = (ViewPlan)d.GetElement(template.Duplicate(ViewDuplicateOption.Duplicate));
+                        view = (ViewPlan)d.GetElement(plan.Duplicate(ViewDuplicateOption.Duplicate));
                         // The template is detached because template-controlled detail level and
                         // display style could not be set otherwise.
                         view.ViewTemplateId = ElementId.InvalidElementId;
