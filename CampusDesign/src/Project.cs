@@ -86,7 +86,7 @@ namespace CampusDesign
                 if (wanted == null || wanted.Document.ProjectInformation.Number != "DZ-ADM-01") throw new InvalidOperationException("请先激活行政园区项目。");
                 // Each export gets a fresh GUID folder, so repeated exports never overwrite each
                 // other.
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Revit MCP", "WallChecks", System.Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Revit MCP", "WallChecks", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
                 return new { png = WallPlanPreview.Export(wanted.Document, folder) };
             }
 
